@@ -262,7 +262,7 @@ namespace Hardware
           Device pdev = new Device(info.eDeviceType , info.strComm);
 
           Device.ERROR_FLAG Status = pdev.LastError;
-          if (Status!= Device.ERROR_FLAG.no_error)
+          if (Status!= Device.ERROR_FLAG.NO_ERROR)
           {
             //try again with MG2 instead of 35
             //(since file 35DL_U.SYS might be the default in the .inf file even though a 35 is connected instead of a 35DL)

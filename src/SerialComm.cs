@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Timers;
 using System.Threading;
 using System.Windows.Forms;
-using InstunetServer;
 using SerialPorts;
 
 namespace Hardware

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.IO;
 using System.Timers;
-using InstunetServer;
 using USBComm;
 
 
