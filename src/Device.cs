@@ -852,6 +852,7 @@ namespace Hardware
 
 			if(fi.Exists)
 			{
+				nUploadFileLength = fi.Length;
 				FileStream fs = new FileStream(strUploadFile, FileMode.Open);
 
 				switch(typeDevice)
@@ -2898,7 +2899,7 @@ namespace Hardware
 
 								}
 								bDataBuf.CopyTo(bSendBuf, nHeadSize+4);
-								bRet = CommPtr.SendByte(bSendBuf, nDataLenth-nHeadSize+4);
+								bRet = CommPtr.SendByte(bSendBuf, nDataLenth-nHeadSize+8);
 								nNextPtr = nPtr + (nDataLenth-nHeadSize)/2;
 
 								bSendBuf[4] = (byte)((nNextPtr>>24)&0xFF);
@@ -2913,7 +2914,7 @@ namespace Hardware
 									j++;
 								}
 								bDataBuf.CopyTo(bSendBuf, nHeadSize+4);
-								bRet = CommPtr.SendByte(bSendBuf, nHeadSize+4);
+								bRet = CommPtr.SendByte(bSendBuf, nHeadSize+8);
 							}
 						}
 						else
@@ -2949,7 +2950,7 @@ namespace Hardware
 										j++;
 									}
 									bDataBuf.CopyTo(bSendBuf, nHeadSize+4);
-									bRet = CommPtr.SendByte(bSendBuf, nDataLenth-nHeadSize+4);
+									bRet = CommPtr.SendByte(bSendBuf, nDataLenth-nHeadSize+8);
 									nNextPtr = nPtr + (nDataLenth-nHeadSize)/2;
 									
 									bSendBuf[4] = (byte)((nNextPtr>>24)&0xFF);
@@ -2964,7 +2965,7 @@ namespace Hardware
 										j++;
 									}
 									bDataBuf.CopyTo(bSendBuf, nHeadSize+4);
-									bRet = CommPtr.SendByte(bSendBuf, nHeadSize+4);									
+									bRet = CommPtr.SendByte(bSendBuf, nHeadSize+8);									
 								}
 								ulSendLen += nDataLenth;
 								ulRange -= nDataLenth;
@@ -3056,7 +3057,7 @@ namespace Hardware
 							bSendBuf1 = brin.ReadBytes(nTemp-nHeadSize);
 							bSendBuf1.CopyTo(bSendBuf, nHeadSize+4);
 							
-							CommPtr.SendByte(bSendBuf, nTemp-nHeadSize+4);
+							CommPtr.SendByte(bSendBuf, nTemp-nHeadSize+8);
 
 							if(WaitResponseMG2())
 								Clear();
@@ -3068,7 +3069,7 @@ namespace Hardware
 							bSendBuf[7] = (byte)((nNextAddr >> 0) & 0xFF);
 							bSendBuf1 = brin.ReadBytes(nHeadSize);
 							bSendBuf1.CopyTo(bSendBuf, nHeadSize+4);
-							CommPtr.SendByte(bSendBuf, nHeadSize+4);
+							CommPtr.SendByte(bSendBuf, nHeadSize+8);
 						}
 						
 						if(!WaitResponseMG2())
@@ -3145,7 +3146,7 @@ namespace Hardware
 							{
 								bSendBuf1 = brin.ReadBytes(nBlockSize-nHeadSize);
 								bSendBuf1.CopyTo(bSendBuf, nHeadSize+4);
-								CommPtr.SendByte(bSendBuf, nBlockSize-nHeadSize+4);
+								CommPtr.SendByte(bSendBuf, nBlockSize-nHeadSize+8);
 								if(!WaitResponseMG2())
 								{
 									UploadRet = false;
@@ -3164,7 +3165,7 @@ namespace Hardware
 
 								bSendBuf1 = brin.ReadBytes(nHeadSize);
 								bSendBuf1.CopyTo(bSendBuf, nHeadSize+4);
-								CommPtr.SendByte(bSendBuf,  nHeadSize+4);
+								CommPtr.SendByte(bSendBuf,  nHeadSize+8);
 							}
 							Thread.Sleep(10);
 							nSentLength += nBlockSize;
@@ -3708,6 +3709,7 @@ public void UploadLanguageFile()
 
 	if(fi.Exists)
 	{
+		nUploadFileLength = fi.Length;
 		FileStream fs = new FileStream(strUploadFile, FileMode.Open);
 
 		switch(typeDevice)
