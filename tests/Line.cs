@@ -106,7 +106,7 @@ namespace Tests
 			return device;
 		}
 
-		public static readonly DeviceType[] Serial = { DeviceType.device_epoch4, DeviceType.device_epoch4b, DeviceType.device_36dlp, DeviceType.device_37dlp };
+		private static readonly DeviceType[] Serial = { DeviceType.device_epoch4, DeviceType.device_epoch4b, DeviceType.device_36dlp, DeviceType.device_37dlp };
 
 		public string Write(string name, byte[] data)
 		{
@@ -120,9 +120,7 @@ namespace Tests
 		/// </summary>
 		public static void Until(Func<bool> done)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while(!done() && watch.Elapsed.TotalSeconds < 60)
-				Thread.Sleep(10);
+			WaitFor(done, 60);
 			Assert.True(done());
 		}
 
@@ -131,10 +129,15 @@ namespace Tests
 		/// </summary>
 		public void Got(string text)
 		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while(!Received.EndsWith(Escaped(text)) && watch.Elapsed.TotalSeconds < 10)
-				Thread.Sleep(10);
+			WaitFor(() => Received.EndsWith(Escaped(text)), 10);
 			Assert.EndsWith(Escaped(text), Received);
+		}
+
+		private static void WaitFor(Func<bool> done, int seconds)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while(!done() && watch.Elapsed.TotalSeconds < seconds)
+				Thread.Sleep(10);
 		}
 
 		public void Dispose()
