@@ -68,18 +68,29 @@ namespace CustomInstall
 			// folder set here.
 			cmdProcess.StartInfo.WorkingDirectory=path;
 			cmdProcess.Start();
+			cmdProcess.StandardOutput.ReadToEnd();
+			cmdProcess.WaitForExit();
 			
 			cmdProcess.StartInfo.Arguments=" -inf MG2.inf -silent -log log.txt" + arg;
 			cmdProcess.Start();
+			cmdProcess.StandardOutput.ReadToEnd();
+			cmdProcess.WaitForExit();
 
 			cmdProcess.StartInfo.Arguments=" -inf EP4PUSB.inf -silent -log log.txt" + arg;
 			cmdProcess.Start();
+			cmdProcess.StandardOutput.ReadToEnd();
+			cmdProcess.WaitForExit();
 
 			cmdProcess.StartInfo.Arguments=" -inf EPLTUSB.inf -silent -log log.txt" + arg;
 			cmdProcess.Start();
+			cmdProcess.StandardOutput.ReadToEnd();
+			cmdProcess.WaitForExit();
 
 			cmdProcess.StartInfo.Arguments=" -inf 35DL.inf -silent -log log.txt" + arg;
 			cmdProcess.Start();
+			cmdProcess.StandardOutput.ReadToEnd();
+			cmdProcess.WaitForExit();
+			cmdProcess.Close();
 		}
 		//This override is the part called by VS to install your component
 		public override void Install(IDictionary stateSaver)
@@ -95,13 +106,14 @@ namespace CustomInstall
 				RegistrationServices regsrv = new RegistrationServices();
 				if(!regsrv.RegisterAssembly(this.GetType().Assembly,AssemblyRegistrationFlags.SetCodeBase))
 				{
-					// This exception is caught below, so a failed COM registration does not stop
-					// the install.
+					// A failed COM registration stops the install: the catch below hands every
+					// error on as an InstallException.
 					throw new InstallException("Failed To Register for COM");
 				}
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
+				throw new InstallException(e.Message, e);
 			}
 		}
 
@@ -117,8 +129,9 @@ namespace CustomInstall
 					throw new InstallException("Failed To Unregister for COM");
 				}
 			}
-			catch(Exception)
+			catch(Exception e)
 			{
+				throw new InstallException(e.Message, e);
 			}
 		}
 
@@ -168,34 +181,41 @@ namespace CustomInstall
 			try
 			{
 				Regex mRx = new Regex(m,RegexOptions.IgnoreCase);
-				TextReader tr = File.OpenText(fn);
+				string str;
 				
-				// Whole files are read into memory; only FileNotFoundException is caught, so other
-				// read errors end the scan.
-				string str = tr.ReadToEnd();
-				tr.Close();
+				// Whole files are read into memory; a file that can't be read is skipped.
+				using(TextReader tr = File.OpenText(fn))
+				{
+					str = tr.ReadToEnd();
+				}
 				Match mATCH = mRx.Match(str);
-				// The vendor and version matches are not checked; mATCH.Success is tested each
-				// time, so any file containing "jungo" returns true.
+				// Only a file that names "jungo", the vendor and the version returns true.
 				if (mATCH.Success)
 				{
 					Regex vRx = new Regex(vendor,RegexOptions.IgnoreCase);
-					vRx.Match(str);
+					mATCH = vRx.Match(str);
 					if (mATCH.Success)
 					{
 						Regex verRx=new Regex(version,RegexOptions.IgnoreCase);
-						verRx.Match(str);
+						mATCH = verRx.Match(str);
 						if (mATCH.Success)
 						{
-							bRet = false;
+							bRet = true;
 						}
-						bRet=true;
 					}
 				}			
 			}
 			catch(FileNotFoundException)
 			{
 				Console.WriteLine("-- file " + fn +" not found");
+			}
+			catch(IOException)
+			{
+				Console.WriteLine("-- file " + fn +" not read");
+			}
+			catch(UnauthorizedAccessException)
+			{
+				Console.WriteLine("-- file " + fn +" not read");
 			}
 			return bRet;
 		}
