@@ -65,7 +65,7 @@ namespace Hardware
 
     /// <summary>
     /// Returns the index one before the match start, for example pattern "AB" in bytes "xAB"
-    /// returns 0, not 1. After a mismatch the search restarts without rechecking the current byte.
+    /// returns 0, not 1. After a mismatch the current byte is checked again as a possible start.
     /// </summary>
     protected int ArrayIndexOf(byte[] bArray, string str)
     {
@@ -79,7 +79,7 @@ namespace Hardware
         if ( c == str[i] )
           i++;
         else
-          i = 0;
+          i = ( c == str[0] ) ? 1 : 0;
 
         if (i == iCount)
           return ( j-iCount);
@@ -95,8 +95,7 @@ namespace Hardware
       // The part after the last backslash is the bare file name; with no backslash the whole
       // string is kept.
       string strFileName1 = Regex.Replace(strFileName, ".*\\\\", "");
-      // strFileName1 is used as a regex pattern here, so a dot in it matches any character.
-      string strPath1     = Regex.Replace(strFileName, strFileName1, "");
+      string strPath1     = Regex.Replace(strFileName, Regex.Escape(strFileName1), "");
 
       //if there is a existing file with the same name open FileSaveDialog and Prompt to change the name of the file
       saveFileDialog = new SaveFileDialog();
@@ -115,18 +114,17 @@ namespace Hardware
 
           // XFER names file in a way that requries = any 4L? file has a number
           char []SplitChar = {'.'};
-          // Everything after the first dot is dropped, so a dot inside strPath cuts the path
-          // short.
-          string []splitFilename = strNewFile.Split(SplitChar);
+          // Everything in the file name after its first dot is dropped; strPath is kept whole.
+          string []splitFilename = strFileName1.Split(SplitChar);
           if ( splitFilename.Length > 1 )
           {
             if( strFileNum.Length > 0 )
             {
-              strNewFile = splitFilename[0]+strFileNum+".4CL";
+              strNewFile = strPath + "\\" + splitFilename[0]+strFileNum+".4CL";
             }
             else
             {
-                strNewFile = splitFilename[0]+".4CL";
+                strNewFile = strPath + "\\" + splitFilename[0]+".4CL";
             }
           }
 
@@ -138,8 +136,9 @@ namespace Hardware
             saveFileDialog.Title = "File already Exists, Please rename it.";
             saveFileDialog.AddExtension = true;
             saveFileDialog.Filter = "EPOCH 4 Seies Collected Files (*.4CL)| *.4CL";
-            // If the user cancels, FileName keeps the existing path, so that file is overwritten.
-            saveFileDialog.ShowDialog();
+            // If the user cancels, nothing is written.
+            if ( saveFileDialog.ShowDialog() != DialogResult.OK )
+              return null;
             string StrFileName = saveFileDialog.FileName;
 
             if ( StrFileName != "" )
@@ -164,7 +163,7 @@ namespace Hardware
 
             // 10/29/2003 : fix-up the file data so it is the same as the file without 
             // the extra : number.
-            strFileData = Regex.Replace(strFileData, strFileName1, tmpName);
+            strFileData = Regex.Replace(strFileData, Regex.Escape(strFileName1), tmpName);
           }
 
           NewFile = new FileInfo(strNewFile);
@@ -193,7 +192,7 @@ namespace Hardware
       string strNewFileSaveName = strFileName;
       string strRetFileName;
       string strFileName1 = Regex.Replace(strFileName, ".*\\\\", "");
-      string strPath1     = Regex.Replace(strFileName, strFileName1, "");
+      string strPath1     = Regex.Replace(strFileName, Regex.Escape(strFileName1), "");
 
       //if there is a existing file with the same name open FileSaveDialog and Prompt to change the name of the file
       saveFileDialog = new SaveFileDialog();
@@ -226,16 +225,16 @@ namespace Hardware
 
           // XFER names file in a way that requries = any 4L? file has a number
           char []SplitChar = {'.'};
-          string []splitFilename = strNewFile.Split(SplitChar);
+          string []splitFilename = strFileName1.Split(SplitChar);
           if ( splitFilename.Length > 1 )
           {
             if( strFileNum.Length > 0 )
             {
-              strNewFile = splitFilename[0]+strFileNum+".4CL";
+              strNewFile = strPath + "\\" + splitFilename[0]+strFileNum+".4CL";
             }
             else
             {
-              strNewFile = splitFilename[0]+".4CL";
+              strNewFile = strPath + "\\" + splitFilename[0]+".4CL";
             }
           }
 
@@ -247,7 +246,8 @@ namespace Hardware
             saveFileDialog.Title = "File already Exists, Please rename it.";
             saveFileDialog.AddExtension = true;
             saveFileDialog.Filter = "EPOCH 4 Seies Collected Files (*.4CL)| *.4CL";
-            saveFileDialog.ShowDialog();
+            if ( saveFileDialog.ShowDialog() != DialogResult.OK )
+              return null;
             string StrFileName = saveFileDialog.FileName;
 
             if ( StrFileName != "" )
@@ -272,9 +272,8 @@ namespace Hardware
 
           // write standard xml declaration to begining of 4CL file
           string hdr;
-          // IndexOf returns 0 when the text starts with "JAPANESE", and a value of 0 picks
-          // windows-1251. A null strDevLanguage throws.
-          if (strDevLanguage.IndexOf("JAPANESE",0) > 0)
+          // Any text holding "JAPANESE" picks shift-jis. A null strDevLanguage throws.
+          if (strDevLanguage.IndexOf("JAPANESE",0) >= 0)
             hdr = "<?xml version=\"1.0\" encoding=\"shift-jis\"?>";
           else
             hdr = "<?xml version=\"1.0\" encoding=\"windows-1251\"?>";	//Russian
@@ -356,7 +355,8 @@ namespace Hardware
           saveFileDialog.Title = "File already Exists, Please rename it."; 
           saveFileDialog.AddExtension = true;
           saveFileDialog.Filter = "Text File (*.txt)| *.txt";
-          saveFileDialog.ShowDialog();
+          if ( saveFileDialog.ShowDialog() != DialogResult.OK )
+            return false;
           string StrFileName = saveFileDialog.FileName;
          
           if ( StrFileName != "" )

@@ -52,13 +52,14 @@ namespace Tests
 		[Fact]
 		public void SavesFilesOnThePC()
 		{
-			string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			string folder = Path.Combine(Path.GetTempPath(), "saved." + Guid.NewGuid().ToString("N"));
 			System.IO.Directory.CreateDirectory(folder);
 			try
 			{
 				EP4File ep4 = new EP4File();
 				string text = "FRD 1 OK\r\n<NAME>BRIDGE.TXT</NAME>\r\n" + EndOfFile;
 				Assert.Equal(folder + "\\BRIDGE.4CL", ep4.WritetoPC("BRIDGE.TXT", "", folder, text));
+				Assert.Null(Cancelling(() => ep4.WritetoPC("BRIDGE.TXT", "", folder, "FRD 1 OK\r\n<NEW/>\r\n" + EndOfFile)));
 				Assert.Equal("<NAME>BRIDGE.4CL</NAME>\r\n" + EndOfFile.Replace("OK\r\n", ""), File.ReadAllText(Path.Combine(folder, "BRIDGE.4CL")));
 				Assert.Equal(folder + "\\BRIDGE3.4CL", ep4.WritetoPC("BRIDGE.TXT", "3", folder, text));
 
@@ -67,17 +68,41 @@ namespace Tests
 				ep4.strDevLanguage = "ENGLISH";
 				Assert.Equal(folder + "\\PIPE.4CL", ep4.WritetoPCByte("PIPE.4CL", "", folder, data));
 				string header = "<?xml version=\"1.0\" encoding=\"windows-1251\"?>".PadRight(80) + "\r";
+				ep4.strDevLanguage = "JAPANESE";
+				Assert.Null(Cancelling(() => ep4.WritetoPCByte("PIPE.4CL", "", folder, data)));
 				Assert.Equal(header + setup + "PIPE____.4CL" + rest + "\r\n", File.ReadAllText(Path.Combine(folder, "PIPE.4CL")));
+				ep4.WritetoPCByte("TANK.4CL", "", folder, data);
+				Assert.StartsWith("<?xml version=\"1.0\" encoding=\"shift-jis\"?>", File.ReadAllText(Path.Combine(folder, "TANK.4CL")));
 
 				MG2File mg2 = new MG2File();
 				Assert.True(mg2.WritetoPC(folder, "SURVEY1 ", "FILEREAD? OK\r\nTHICKNESS 1.00\r\nOK\r\n"));
 				Assert.Equal("THICKNESS 1.00\r\n", File.ReadAllText(Path.Combine(folder, "SURVEY1.txt")));
+				Assert.False(Cancelling(() => mg2.WritetoPC(folder, "SURVEY1", "THICKNESS 3.00\r\n")));
+				Assert.Equal("THICKNESS 1.00\r\n", File.ReadAllText(Path.Combine(folder, "SURVEY1.txt")));
 				Assert.False(mg2.WritetoPC(folder, "", "THICKNESS 2.00\r\n"));
-				Assert.Equal(4, System.IO.Directory.GetFiles(folder).Length);
+				Assert.Equal(5, System.IO.Directory.GetFiles(folder).Length);
 			}
 			finally
 			{
 				System.IO.Directory.Delete(folder, true);
+			}
+		}
+
+		/// <summary>
+		/// Runs save, closing the rename dialog that it shows, as a user's Cancel does.
+		/// </summary>
+		static T Cancelling<T>(Func<T> save)
+		{
+			using(System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer())
+			{
+				timer.Interval = 200;
+				timer.Tick += delegate
+				{
+					foreach(System.Windows.Forms.Form dialog in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToArray())
+						dialog.Close();
+				};
+				timer.Start();
+				return save();
 			}
 		}
 
