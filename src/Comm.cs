@@ -192,9 +192,9 @@ namespace Hardware
                 }
                 else
                 {
-                    // A mismatch restarts matching at the terminator's last character, so only an
-                    // unbroken run of matching bytes counts.
-                    i = j   - 1;
+                    // A mismatch restarts matching at the terminator's last character, which the
+                    // current byte may be, so only an unbroken run of matching bytes counts.
+                    i = (bArray[c] == str[j - 1]) ? j - 2 : j - 1;
                 }
                 // The index reaches -1 only after every character of the terminator has matched in
                 // sequence.

@@ -1687,12 +1687,12 @@ namespace Hardware
 			string[] tempArr= new string[1];
 			tempArr=rx.Split(strData);
 
+			int nSaveTO = CommPtr.TimeOut;
 			CommPtr.TimeOut = 200;
 			
 			// Check to if the port is opened
 			if(CommPtr.IsOpen)
 			{	
-				int nSaveTO = CommPtr.TimeOut;
 				CommPtr.TimeOut = 50;
 				// Reset the buffer
 				CommPtr.RxDataUpdate("");
@@ -1816,6 +1816,7 @@ namespace Hardware
 					else
 					{
 						nTempBytesRead = strTempBuffer.Length;
+						nStuckCnt = 0;
 					}
 					nUploadedLength = nTempBytesRead;
 
@@ -1861,6 +1862,7 @@ namespace Hardware
 					else
 					{
 						nTempBytesRead = strTempBuffer.Length;
+						nStuckCnt = 0;
 					}
 					if(nTempBytesRead >= nPicSize || nStuckCnt > 10)
 						blFlag = false;
@@ -1906,6 +1908,7 @@ namespace Hardware
 					else
 					{
 						nTempBytesRead = batempData.Length;
+						nStuckCnt = 0;
 					}
 					nUploadedLength = nTempBytesRead;
 
@@ -3002,13 +3005,14 @@ namespace Hardware
 
 			byte[] bSendBuf=new byte[nDataSize];
 			byte[] bSendBuf1=new byte[nDataSize-8];
+			FileStream fsin = null;
 
 			try
 			{
 				if(strUploadFile != "")
 				{
 					
-					FileStream fsin = new FileStream(strUploadFile, FileMode.Open, FileAccess.Read);
+					fsin = new FileStream(strUploadFile, FileMode.Open, FileAccess.Read);
 					BinaryReader brin = new BinaryReader(fsin);
 
 					brin.BaseStream.Seek(0, SeekOrigin.Begin);
@@ -3059,7 +3063,14 @@ namespace Hardware
 							
 							CommPtr.SendByte(bSendBuf, nTemp-nHeadSize+8);
 
-							if(WaitResponseMG2())
+							if(!WaitResponseMG2())
+							{
+								UploadRet = false;
+								UploadCompleted = true;
+								Clear();
+								return;
+							}
+							else
 								Clear();
 
 							nNextAddr = nAddr + ((nTemp-nHeadSize)/2);
@@ -3235,6 +3246,11 @@ namespace Hardware
 				error = ERROR_FLAG.ERROR_WRITING;
 				UploadRet = false;
 				UploadCompleted = true;
+			}
+			finally
+			{
+				if(fsin != null)
+					fsin.Close();
 			}
 		}
 

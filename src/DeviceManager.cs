@@ -232,7 +232,7 @@ namespace Hardware
         error += " Line: ";
         error += ex.Source;
         // The message built above is not used; the exception is rethrown to the caller.
-        throw ex;
+        throw;
       }
     }
 

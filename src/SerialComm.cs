@@ -331,9 +331,9 @@ namespace Hardware
 		{
 			Thread eventRdThread=new Thread(new ThreadStart(ReadBuffer));
 			
-			eventRdThread.Start();
-			
 			eventReadBuf.Reset();
+			
+			eventRdThread.Start();
 			
 			// Blocks until ReadBuffer signals the event, which happens after the end marker
 			// arrives or after the read gives up.
@@ -361,9 +361,9 @@ namespace Hardware
 			{
 				Thread eventRdThread=new Thread(new ThreadStart(ReadBuffer));
 			
-				eventRdThread.Start();
-			
 				eventReadBuf.Reset();
+			
+				eventRdThread.Start();
 			
 				if(eventReadBuf.WaitOne())      
 				{
@@ -387,7 +387,7 @@ namespace Hardware
 				strTemp += ex.Message;
 				strTemp += " Line: ";
 				strTemp += ex.Source;
-				byte[] bEmpty=new byte[1];
+				byte[] bEmpty=new byte[0];
 
 				return bEmpty;
 			}

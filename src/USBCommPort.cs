@@ -245,7 +245,7 @@ namespace Hardware
 				strTemp += ex.Message;
 				strTemp += " Line: ";
 				strTemp += ex.Source;
-				byte[] bEmpty=new byte[1];
+				byte[] bEmpty=new byte[0];
 
 				return bEmpty;
 			}

@@ -116,6 +116,15 @@ namespace Tests
 		}
 
 		/// <summary>
+		/// Sends data from the instrument's end, as no rule does: a reply in pieces.
+		/// </summary>
+		public void Send(byte[] data)
+		{
+			using(FileStream writer = new FileStream(Path.Combine(Folder, "instrument"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1))
+				writer.Write(data, 0, data.Length);
+		}
+
+		/// <summary>
 		/// Waits up to a minute for done to hold.
 		/// </summary>
 		public static void Until(Func<bool> done)

@@ -68,14 +68,22 @@ namespace Tests
 		[Fact]
 		public void TakesAScreenCapture()
 		{
+			byte[] screen = Screen();
 			using(Line line = new Line(DeviceType.device_epoch4, "SNAPSHOT?", "@screen"))
 			{
-				line.Write("screen", Screen());
+				line.Write("screen", screen.Take(4000).ToArray());
 				Device device = line.Open();
 
 				Assert.True(device.SnapShot());
+				// The rest comes in pieces, each after a pause of a few polls.
+				for(int at = 4000; at < screen.Length; at += 1000)
+				{
+					System.Threading.Thread.Sleep(450);
+					line.Send(screen.Skip(at).Take(1000).ToArray());
+				}
 				Line.Until(() => device.UploadCompleted);
 				Assert.True(device.UploadRet);
+				Assert.Equal(100, device.UploadProgres);
 				Assert.Equal(new System.Drawing.Size(320, 240), device.GetBmp().Size);
 			}
 		}
