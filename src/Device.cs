@@ -1069,7 +1069,7 @@ namespace Hardware
 				return TransducerInfoCol;
 			}
 		}
-		public EP4FileInfoCollection _Deleted
+		public EP4FileInfoCollection CustomLanguageInfo
 		{
 			get{ return CustomLanguageInfoCol;}
 		}
@@ -1702,9 +1702,9 @@ namespace Hardware
 				
 				Thread.Sleep(100);
 
-				foreach(string string1 in tempArr)
+				foreach(string strLine in tempArr)
 				{
-					CommPtr.Send(string1);
+					CommPtr.Send(strLine);
 					Thread.Sleep(10);
 				}
 				CommPtr.strEndRec = strTerm;
@@ -1752,9 +1752,9 @@ namespace Hardware
 				CommPtr.Send("EP ");
 				
 				Thread.Sleep(100);
-				foreach(string string1 in tempArr)
+				foreach(string strLine in tempArr)
 				{
-					CommPtr.Send(string1);
+					CommPtr.Send(strLine);
 					Thread.Sleep(50);
 				}
 				Thread.Sleep(50);
@@ -2014,9 +2014,9 @@ namespace Hardware
 			// The request is a block of 40-character lines framed by the control characters 0x02
 			// and 0x03. The version with "SOBFREAD ... 01" and "FMT37DLP" is used only when
 			// FTPINFO reported the FTPFREAD class.
-			string str5 = GagePad("FILEREAD?") + '\x0002' + "\r\n" + GagePad("SOBFREAD                           01") + "\r\n" + GagePad("FNA" + FileName) + "\r\n" + GagePad("FMT37DLP") + "\r\n" + GagePad("EOB1234") + "\r\n" + '\x0003';
-			string str6 = GagePad("FILEREAD?") + '\x0002' + "\r\n" + GagePad("SOBFREAD") + "\r\n" + GagePad("FNA" + FileName) + "\r\n" + GagePad("EOB1234") + "\r\n" + '\x0003';
-			string strMatchStr ="";
+			string strFTBRequest = GagePad("FILEREAD?") + '\x0002' + "\r\n" + GagePad("SOBFREAD                           01") + "\r\n" + GagePad("FNA" + FileName) + "\r\n" + GagePad("FMT37DLP") + "\r\n" + GagePad("EOB1234") + "\r\n" + '\x0003';
+			string strPlainRequest = GagePad("FILEREAD?") + '\x0002' + "\r\n" + GagePad("SOBFREAD") + "\r\n" + GagePad("FNA" + FileName) + "\r\n" + GagePad("EOB1234") + "\r\n" + '\x0003';
+			string strRequest ="";
 
 			// Check to if the port is opened
 			if(CommPtr.IsOpen)
@@ -2027,14 +2027,14 @@ namespace Hardware
 
 				if(bFTBClass)
 				{
-					strMatchStr = str5;
+					strRequest = strFTBRequest;
 				}
 				else
 				{
-					strMatchStr = str6;
+					strRequest = strPlainRequest;
 				}
 
-				CommPtr.Send(strMatchStr);
+				CommPtr.Send(strRequest);
 				Thread.Sleep(1000);
 				CommPtr.strEndRec = strTerm;
 

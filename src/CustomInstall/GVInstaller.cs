@@ -188,17 +188,17 @@ namespace CustomInstall
 				{
 					str = tr.ReadToEnd();
 				}
-				Match mATCH = mRx.Match(str);
+				Match match = mRx.Match(str);
 				// Only a file that names "jungo", the vendor and the version returns true.
-				if (mATCH.Success)
+				if (match.Success)
 				{
 					Regex vRx = new Regex(vendor,RegexOptions.IgnoreCase);
-					mATCH = vRx.Match(str);
-					if (mATCH.Success)
+					match = vRx.Match(str);
+					if (match.Success)
 					{
 						Regex verRx=new Regex(version,RegexOptions.IgnoreCase);
-						mATCH = verRx.Match(str);
-						if (mATCH.Success)
+						match = verRx.Match(str);
+						if (match.Success)
 						{
 							bRet = true;
 						}
