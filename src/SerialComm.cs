@@ -36,7 +36,7 @@ namespace Hardware
 			
 			// This has 32 slots for COM1 to COM32. Found ports are packed from index 0 and any
 			// unused slots stay null.
-			m_strAvailablePorts = new string[32];
+			m_strAvailablePorts = new string[MAX_PORTS];
 			// This must run after Func is set, because the probe port built inside FillAvailable
 			// is given Func.
 			FillAvailable(m_strAvailablePorts);
@@ -120,7 +120,7 @@ namespace Hardware
 			int i = 0;
 			// This port object is only used to call Available for each candidate name.
 			SerialPorts.SerialPort P = new SerialPorts.SerialPort(Func, "COM20:");
-			for(int PortIx=1; PortIx<=32; ++PortIx)
+			for(int PortIx=1; PortIx<=MAX_PORTS; ++PortIx)
 			{
 				S = "COM" + PortIx.ToString() + ":";
 				if(P.Available(S))
