@@ -165,7 +165,7 @@ namespace Hardware
             // order is kept.
             RxByteData.CopyTo(ReadingByte, 0);
             b.CopyTo(ReadingByte, sRxCurGet);
-            RxByteData = ((byte[])ReadingByte.Clone());
+            RxByteData = ReadingByte;
         }
 
         protected virtual bool ArrayFind(ref byte[] bArray, string str)

@@ -1131,9 +1131,7 @@ namespace Hardware
 				i = 1;
 				while(!(bRet = CommPtr.IsOpen))
 				{
-					int j = i;
-					i = 1 + j;
-					if(j <= 20)
+					if(i++ <= 20)
 					{
 						Thread.Sleep(50);
 						continue;
@@ -1262,9 +1260,7 @@ namespace Hardware
 			int i = 1;
 			while(!CommPtr.IsOpen)
 			{
-				int nTimes  = i;
-				i = 1 + nTimes;
-				if(nTimes > 99)
+				if(i++ > 99)
 					break;
 				
 				Thread.Sleep(50);
@@ -1319,14 +1315,8 @@ namespace Hardware
 				// Reset the buffer
 				strRetBuffer = CommPtr.RxBuffer();
 
-				// The model name may appear anywhere in the reply. The character 38 positions
-				// after "GI0" is read but not kept here.
+				// The model name may appear anywhere in the reply.
 				int nPos = strRetBuffer.IndexOf("37DL PLUS", 0, strRetBuffer.Length);
-				int nPos2 = strRetBuffer.IndexOf("GI0");
-				if(nPos2 > 0 && strRetBuffer.Length > nPos2 + 38)
-				{
-					String strRev = strRetBuffer.Substring(nPos2+38, 1);
-				}
 				if(nPos >= 0)
 				{
 					strDeviceName = strRetBuffer;
@@ -1381,11 +1371,6 @@ namespace Hardware
 				strRetBuffer = CommPtr.RxBuffer();
 
 				int nPos = strRetBuffer.IndexOf("36DL PLUS", 0, strRetBuffer.Length);
-				int nPos2 = strRetBuffer.IndexOf("GI0");
-				if(nPos2 > 0 && strRetBuffer.Length > nPos2 + 38)
-				{
-					String strRev = strRetBuffer.Substring(nPos2+38, 1);
-				}
 				if(nPos >= 0)
 				{
 					strDeviceName = strRetBuffer;
@@ -1684,8 +1669,7 @@ namespace Hardware
 			if(savePos == strData.Length - 2)
 				strData = strData.Substring(0, strData.Length-2);
 			Regex rx = new Regex("\r\n");
-			string[] tempArr= new string[1];
-			tempArr=rx.Split(strData);
+			string[] tempArr=rx.Split(strData);
 
 			int nSaveTO = CommPtr.TimeOut;
 			CommPtr.TimeOut = 200;
@@ -1739,8 +1723,7 @@ namespace Hardware
 			if(savePos == strData.Length - 2)
 				strData = strData.Substring(0, strData.Length-2);
 			Regex rx = new Regex("\r\n");
-			string[] tempArr= new string[1];
-			tempArr=rx.Split(strData);
+			string[] tempArr=rx.Split(strData);
 			
 			// Check to if the port is opened
 			if(CommPtr.IsOpen)
@@ -2116,7 +2099,6 @@ namespace Hardware
 				CommPtr.Send("ER?");
 				Thread.Sleep(500);
                 
-				Regex rx = new Regex(strOK);
 				CommPtr.strEndRec = strOK;
 				// Reset the buffer
 				strBuff = CommPtr.RxBuffer();
@@ -2192,7 +2174,6 @@ namespace Hardware
 			CommPtr.Send("XDCRLIST?");
 			Thread.Sleep(100);
 
-			Regex rx = new Regex(strTerm);
 			CommPtr.strEndRec = strTerm;
 
 			strBuffer = CommPtr.RxBuffer();
@@ -2215,7 +2196,6 @@ namespace Hardware
 				CommPtr.Send(buffer);
 				Thread.Sleep(250);
 
-				Regex rx = new Regex(strTerm);
 				CommPtr.strEndRec = strTerm;
 
 				strBuffer = CommPtr.RxBuffer();
@@ -2248,7 +2228,6 @@ namespace Hardware
 				CommPtr.Send("APPSUDIR?");
 				Thread.Sleep(100);
                 
-				Regex rx = new Regex(strOK);
 				CommPtr.strEndRec = strOK;
 				// Reset the buffer
 				strBuff = CommPtr.RxBuffer();
@@ -2322,7 +2301,6 @@ namespace Hardware
 				CommPtr.Send("FILEDIR?");
 				Thread.Sleep(500);
                 
-				Regex rx = new Regex(strOK);
 				CommPtr.strEndRec = strOK;
 				// Reset the buffer
 				strBuff = CommPtr.RxBuffer();
@@ -2387,7 +2365,6 @@ namespace Hardware
 			CommPtr.Send("MEMORY? ");
 			Thread.Sleep(500);
 
-			Regex rx = new Regex(strTerm);
 			CommPtr.strEndRec = strTerm;
 
 			
@@ -2831,7 +2808,7 @@ namespace Hardware
 
 			byte[] bSendBuf = new byte[nSendSize];
 			byte[] bDataBuf = new byte[nSendSize-8];
-			char[] chSendBuf = new char[strComm.Length+1];
+			char[] chSendBuf;
 
 			if(strComm.Length == 4)
 			{
@@ -3277,9 +3254,6 @@ namespace Hardware
 				case DeviceType.device_35dlhp:
 					CommPtr.SetCmdTerminator("\r\n");
 					
-					Regex rx = new Regex(" ");
-					String [] sData = rx.Split(strCommand);
-					
 					if(bMonitorCmd)
 					{
 						strSent = strCommand;
@@ -3577,7 +3551,6 @@ namespace Hardware
 				CommPtr.Send("LANGUAGEFILEDIR?");
 				Thread.Sleep(100);
                 
-				Regex rx = new Regex(strOK);
 				CommPtr.strEndRec = strOK;
 				strBuff = CommPtr.RxBuffer();
 				CommPtr.GetStatus();

@@ -193,9 +193,7 @@ namespace Hardware
 			uint Result = 0;
 			if(s != "")
 			{
-				byte[] buff = new byte [s.Length];
-
-				buff = Encoding.UTF8.GetBytes(s);
+				byte[] buff = Encoding.UTF8.GetBytes(s);
 				// The length passed is the UTF-8 byte count, which can be more than s.Length for
 				// non-ASCII text.
 				Result = SendBuf(buff, buff.Length);
